@@ -1,0 +1,525 @@
+using Bridetia.Ralvovik.DeviceConnector.Global;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows;
+
+namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
+{
+    /// <summary>
+    /// Talks to the terminal over one TCP socket or over the serial DLE/STX/ETX framing, chosen
+    /// once from the settings.
+    /// </summary>
+    public class Connection
+    {
+        private Settings _settings;
+        private Socket Socket;
+        private ManualResetEvent PortDataAvailable = new ManualResetEvent(false);
+        private int PortTimeout = 5000;
+
+        public Connection(Settings settings)
+        {
+            _settings = settings;
+
+            // The socket is opened here, so constructing a Connection for TCP/IP fails with the
+            // connect exception when the terminal is unreachable; the serial path opens nothing
+            // here.
+            if (_settings.TransportProtocol == TransportProtocol.TcpIp)
+                Socket = ConnectSocket();
+        }
+
+        /// <summary>
+        /// Connects over IPv4 only; a malformed address or a refused connection is logged and
+        /// rethrown to the caller.
+        /// </summary>
+        public Socket ConnectSocket()
+        {
+            try
+            {
+                IPAddress ipAddress = IPAddress.Parse(_settings.IpAddress);
+                Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                s.Connect(ipAddress, _settings.Port);
+
+                return s;
+            }
+            catch
+            {
+                Utilities.Log($"Verbindung zum Terminal konnte nicht hergestellt werden.", true, true);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Returns false instead of throwing on any failure, and closes the connection first, so
+        /// the caller must not reuse this instance after a false result.
+        /// </summary>
+        public bool Send(APDU apdu)
+        {
+            try {
+                LinkedList<byte> byteMessage = new LinkedList<byte>(apdu.GetBytes());
+                
+                // Serial frames need DLE STX, escaped data, DLE ETX and a CRC; TCP sends the APDU
+                // bytes unchanged.
+                if (_settings.TransportProtocol == TransportProtocol.Com)
+                    byteMessage = BuildMessage(byteMessage);
+
+                byte[] sendBytesToTerminal = byteMessage.ToArray();
+                
+                //send to terminal
+                if (_settings.TransportProtocol == TransportProtocol.TcpIp)
+                {
+                    Socket.Send(sendBytesToTerminal);
+                    Utilities.LogCommunication(sendBytesToTerminal, false);
+                }
+
+                if (_settings.TransportProtocol == TransportProtocol.Com)
+                {
+                    //wait for ACK for 2x
+                    int tries = 0;
+                    // The frame goes out at most three times: the loop ends on ACK or after the
+                    // third attempt.
+                    do
+                    {
+                        //write
+                        Utilities.LogCommunication(sendBytesToTerminal, false);
+                        tries++;
+                    }
+                    //while not ack and not tried for 3 times
+                    while (!WaitForACK() && tries < 3);
+                    
+                    // With tries at 3 the frame was sent three times without an ACK, so this is
+                    // treated as a send failure.
+                    if (tries > 2)
+                        throw new Exception("Senden über COM nicht erfolgreich");
+                }
+
+                return true;
+            }
+            catch (Exception e) {
+                Close();
+                Utilities.Log($"APDU konnte nicht an das Terminal gesendet werden: {e.ToString()}", true, true);
+
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Any receive error closes the connection before rethrowing, so a timeout here ends the
+        /// session.
+        /// </summary>
+        public ResponseAPDU Receive()
+        {
+            try
+            {
+                List<byte> receivedBytes = new List<byte>();
+
+                if (_settings.TransportProtocol == TransportProtocol.TcpIp)
+                    receivedBytes = ReceiveFromSocket();
+                else if (_settings.TransportProtocol == TransportProtocol.Com)
+                    receivedBytes = ReceiveFromCOM();
+
+                ResponseAPDU response = new ResponseAPDU(receivedBytes);
+
+                return response;
+            }
+            catch (Exception e)
+            {
+                Close();
+                Utilities.Log($"APDU konnte nicht empfangen werden: {e.ToString()}", true, true);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// For TCP the value is the socket receive timeout in milliseconds; for serial it is how
+        /// long ReceiveFromCOM waits for each chunk. Errors, such as a closed socket, are ignored.
+        /// </summary>
+        public void SetTimeout(int timeout)
+        {
+            try {
+                if (_settings.TransportProtocol == TransportProtocol.TcpIp)
+                    Socket.ReceiveTimeout = timeout;
+                else if (_settings.TransportProtocol == TransportProtocol.Com)
+                    PortTimeout = timeout;
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// Only the TCP socket is closed; the serial path holds nothing to release.
+        /// </summary>
+        public void Close()
+        {
+            if (_settings.TransportProtocol == TransportProtocol.TcpIp)
+                Socket.Close();
+        }
+
+        /// <summary>
+        /// Reads one APDU: two command bytes and a length byte, then the data. For example, 80 00
+        /// 00 is a complete reply with no data.
+        /// </summary>
+        private List<byte> ReceiveFromSocket()
+        {
+            //receive and build answer
+            List<byte> answer = new List<byte>();
+
+            //receive first 3 bytes
+            byte[] firstBytes = new byte[3];
+            Socket.Receive(firstBytes);
+            answer.AddRange(firstBytes);
+
+            //if >255 extra bytes for length
+            ushort baLength;
+            // A length byte of 0xFF means the real length follows as two bytes, low byte first;
+            // for example, FF 2C 01 announces 300 data bytes.
+            if (firstBytes[2] == 0xFF)
+            {
+                byte[] extraBytes = new byte[2];
+                Socket.Receive(extraBytes);
+                answer.AddRange(extraBytes);
+
+                baLength = BitConverter.ToUInt16(extraBytes, 0);
+            }
+            else
+            {
+                baLength = firstBytes[2];
+            }
+
+            //get rest bytes
+            if (baLength != 0)
+            {
+                // Waits until the whole data block is buffered so the single Receive below gets
+                // every byte. With no receive timeout, this loop never ends if the terminal sends
+                // fewer bytes than announced.
+                while (Socket.Available < baLength)
+                {
+                    Thread.Sleep(10);
+                }
+
+                byte[] rest = new byte[baLength];
+                Socket.Receive(rest);
+                answer.AddRange(rest.ToList());
+            }
+
+            Utilities.LogCommunication(answer, true);
+
+            return answer;
+
+        }
+
+        /// <summary>
+        /// Reads until a complete frame with a valid CRC is found, then strips the framing and
+        /// returns only the APDU bytes.
+        /// </summary>
+        private List<byte> ReceiveFromCOM()
+        {
+
+            bool endRead = false;
+            int validateCounter = 0;
+            List<byte> message = new List<byte>();
+
+            //get messages until STX and ETX and CRCs
+            while (!endRead)
+            {
+                //wait
+                if (!PortDataAvailable.WaitOne(PortTimeout))
+                {
+                    throw new Exception($"ReceiveFromCOM Timeout: Das Terminal antwortete nicht innerhalb des Timeouts");
+                }
+
+                //validate
+                bool structureComplete;
+                // ValidateMessage can trim bytes before DLE STX and after the CRC from the buffer,
+                // so the buffer holds just one frame afterwards.
+                if (ValidateMessage(message, out structureComplete))
+                {
+                    //log and valid
+                    Utilities.LogCommunication(message, true);
+                    // Log, ACK and unframing happen only after the CRC checks out, and in this
+                    // order, so the log shows the raw frame.
+                    endRead = true;
+
+                    // write ACK
+                    WriteACK();
+
+                    //remove structure
+                    UnbuildMessage(message);
+                }
+                else if (structureComplete)
+                {
+                    //log and invalid
+                    Utilities.LogCommunication(message, true);
+
+                    //send NAK and try again (once)
+                    WriteNAK();
+                    // The counter is checked before it is incremented, so up to three NAKs are
+                    // sent before this throws.
+                    if (validateCounter > 1)
+                        throw new Exception("Message konnte nicht validiert werden! Fehler beim Aufbau der Nachricht oder bei der CRC-Checksumme.");
+
+                    validateCounter++;
+                }
+                //reset to wait
+                PortDataAvailable.Reset();
+            }
+            return message;
+        }
+        
+        /// <summary>
+        /// The CRC covers the unescaped data plus ETX, so it is computed before DLE doubling. The
+        /// closing DLE is added after the escaping so it is not doubled itself.
+        /// </summary>
+        private LinkedList<byte> BuildMessage(LinkedList<byte> bytes)
+        {
+            //add ETX
+            bytes.AddLast(Utilities.ETX);
+
+            //calculate CRC
+            byte[] crc = CalculateCRC(bytes);
+
+            //mask DLEs
+            MaskDLE(bytes);
+
+            //add STX
+            bytes.AddFirst(Utilities.STX);
+
+            //add start DLE
+            bytes.AddFirst(Utilities.DLE);
+
+            //add ending DLE
+            bytes.AddBefore(bytes.FindLast(Utilities.ETX), Utilities.DLE);
+
+            //add CRC last
+            bytes.AddLast(crc[1]);
+            // The two CRC bytes are appended low byte first: crc[1] is the low byte and crc[0] the
+            // high byte.
+            bytes.AddLast(crc[0]);
+
+            return bytes;
+        }
+
+        private byte[] CalculateCRC(LinkedList<byte> bytesRef)
+        {
+            // The bits of each byte are reversed so this MSB-first CRC loop works on the line's
+            // LSB-first bit order; the result is reversed back below.
+            List<byte> bytes = new List<byte>(Utilities.ReverseBitwise(bytesRef.ToArray()));
+
+            //add length zero beyond (not supported for apdu...)
+            bytes.Add(0);
+            // Sixteen zero bits push the remainder all the way through the register, so the result
+            // is the full CRC.
+            bytes.Add(0);
+
+            //CRC-Berechnung Norm CCITT 16 - Terminal has different rules... so we take the above norm and reverse with our functions
+            ushort crc = 0x0000; /* initial value */
+            ushort polynomial = 0x1021; /* 0001 0000 0010 0001  (0, 5, 12)*/
+            foreach (byte b in bytes)
+            {
+                byte currByte = b;
+                for (int i = 0; i < 8; i++)
+                {
+                    ushort carry = 0;
+                    if ((currByte & 0b10000000) != 0)
+                        carry = 0b0000000000000001;
+
+                    if ((crc & 0b1000000000000000) != 0)
+                    {
+                        // The next data bit enters at the bottom, and the polynomial is applied
+                        // when the bit shifted out at the top was 1.
+                        crc = (ushort)((crc << 1) | carry);
+                        crc = (ushort)(crc ^ polynomial);
+                    }
+                    else
+                    {
+                        crc = (ushort)((crc << 1) | carry);
+                    }
+
+                    currByte = (byte)(currByte << 1);
+                }
+            }
+
+            // Reversing the 16 bits turns the register back into the reflected CCITT value that
+            // the terminal expects.
+            crc = Utilities.ReverseBitwise(crc);
+
+            return new byte[] { (byte)(crc / 256), (byte)(crc % 256) };
+        }
+
+        /// <summary>
+        /// Every DLE in the data is doubled so the receiver does not read it as a frame marker; for
+        /// example, 10 becomes 10 10. The added node is skipped so it is not doubled again.
+        /// </summary>
+        private LinkedList<byte> MaskDLE(LinkedList<byte> bytes)
+        {
+            for (LinkedListNode<byte> node = bytes.First; node != null; node = node.Next)
+            {
+                //add doppeltes DLE
+                if (node.Value == Utilities.DLE)
+                {
+                    bytes.AddAfter(node, Utilities.DLE);
+                    node = node.Next;
+                }
+            }
+
+            return bytes;
+        }
+
+        /// <summary>
+        /// structureComplete reports whether a full frame was found, which lets the caller tell
+        /// "wait for more bytes" apart from "frame is corrupt".
+        /// </summary>
+        private bool ValidateMessage(List<byte> message, out bool structureComplete)
+        {
+            structureComplete = UnbuildBlockstructure(message);
+
+            if (structureComplete == false)
+                return false;
+
+            List<byte> validationList = new List<byte>(message);
+            //remove start DLE and STX
+            validationList.RemoveRange(0, 2);
+            //remove ending DLE
+            validationList.RemoveAt(validationList.Count - 4);
+
+            //remove mask DLEs
+            RemoveMaskDLEs(validationList);
+
+            validationList=new List<byte>(Utilities.ReverseBitwise(validationList.ToArray()));
+
+            //check messages data CRC rest is zero
+            ushort crc = 0;
+            ushort polynomial = 0x1021; /* 0001 0000 0010 0001  (0, 5, 12)*/
+            // The CRC bytes are included in the division, so a frame that arrived intact leaves a
+            // remainder of zero.
+            foreach (byte b in validationList)
+            {
+                byte currByte = b;
+                for (int i = 0; i < 8; i++)
+                {
+                    ushort carry = 0;
+                    if ((currByte & 0b10000000) != 0)
+                        carry = 0b0000000000000001;
+
+                    if ((crc & 0b1000000000000000) != 0)
+                    {
+                        crc = (ushort)((crc << 1) | carry);
+                        crc = (ushort)(crc ^ polynomial);
+                    }
+                    else
+                    {
+                        crc = (ushort)((crc << 1) | carry);
+                    }
+
+                    currByte = (byte)(currByte << 1);
+                }
+            }
+
+            return crc == 0;
+        }
+        
+        private void RemoveMaskDLEs(LinkedList<byte> bytes)
+        {
+            var node = bytes.First;
+            for (int i = 0; i < bytes.Count; i++)
+            {
+                if (node.Value == Utilities.DLE && node.Next.Value == Utilities.DLE)
+                    bytes.Remove(node.Next);
+
+                node = node.Next;
+            }
+        }
+
+        /// <summary>
+        /// The last two positions are never examined because they hold the CRC bytes in the
+        /// validation list.
+        /// </summary>
+        private void RemoveMaskDLEs(List<byte> bytes)
+        {
+            for (int i = 0; i < bytes.Count - 2; i++)
+            {
+                if (bytes[i] == Utilities.DLE && bytes[i + 1] == Utilities.DLE)
+                    bytes.RemoveAt(i + 1);
+            }
+        }
+
+        /// <summary>
+        /// Removes DLE STX from the front and DLE ETX plus the two CRC bytes from the end, then
+        /// undoes the DLE doubling.
+        /// </summary>
+        private void UnbuildMessage(List<byte> message)
+        {
+            //remove start DLE and STX
+            message.RemoveRange(0, 2);
+            
+            //remove ending DLE, ETX and CRC
+            message.RemoveRange(message.Count - 4, 4);
+            
+            //remove mask DLEs
+            RemoveMaskDLEs(message);
+        }
+
+        /// <summary>
+        /// Searches for DLE STX ... DLE ETX plus two CRC bytes. A DLE ETX that comes right after a
+        /// single escaping DLE is skipped, because it is data and not the frame end.
+        /// </summary>
+        private bool UnbuildBlockstructure(List<byte> message)
+        {
+            if (message.Count < 6)
+                return false;
+
+            for (int i = 0; i + 1 < message.Count; i++)
+            {
+                if (message[i] == Utilities.DLE && message[i + 1] == Utilities.STX)
+                {
+                    for (int i2 = i + 2; i2 + 1 < message.Count; i2++)
+                    {
+                        if (message[i2 - 1] != Utilities.DLE || (message[i2 - 1] == Utilities.DLE && message[i2 - 2] == Utilities.DLE))
+                        {
+                            if (message[i2] == Utilities.DLE && message[i2 + 1] == Utilities.ETX && i2 + 3 < message.Count)
+                            {
+                                // Trims trailing bytes before leading ones, so the index i2 is
+                                // still valid while it is used.
+                                message.RemoveRange(i2 + 3, message.Count - i2 - 4);
+                                message.RemoveRange(0, i);
+                                return true;
+                            }
+                        }
+                    }
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Waits up to five seconds for data and throws on timeout. When it does return, the result
+        /// is false, so Send keeps looping until tries reaches 3.
+        /// </summary>
+        private bool WaitForACK()
+        {
+            bool timedOut = false;
+
+            //wait for ACK (5s timeout)
+            if (!PortDataAvailable.WaitOne(5000))
+            {
+                throw new Exception($"WaitForACK Timeout: Das Terminal sendete kein ACK in der vorgegebenen Zeit");
+            }
+
+            PortDataAvailable.Reset();
+
+            return timedOut;
+        }
+
+        private void WriteACK()
+        {
+            Utilities.LogCommunication(new byte[] { Utilities.ACK }, false);
+        }
+
+        private void WriteNAK()
+        {
+            Utilities.LogCommunication(new byte[] { Utilities.NAK }, false);
+        }
+    }
+}
