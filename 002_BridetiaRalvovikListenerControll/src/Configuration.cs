@@ -74,15 +74,14 @@ namespace Bridetia.Ralvovik.Listener.Controller.Config
                 this.Provider = config.Provider;
                 this.AppId = config.AppId;
                 this.AppName = config.AppName;
+                this.Timeout = config.Timeout;
                 this.BrowserConfig = config.BrowserConfig;
                 this.AzureConfig = config.AzureConfig;
 
-                // A missing or non-positive delay falls back to 200; Timeout is not copied and
-                // keeps its constructor value.
+                // A missing or non-positive delay falls back to 200.
                 this.ConnectionCheckDelay = config.ConnectionCheckDelay <= 0 ? 200 : config.ConnectionCheckDelay;
 
-                // Keys are decrypted in memory after loading, so a later Save must encrypt them
-                // once again.
+                // Keys are held decrypted in memory; Save encrypts them only in the file.
                 this.BrowserConfig.SecurityKey = Security.Decrypt(BrowserConfig.SecurityKey, Password);
 
                 this.AzureConfig.SecurityKey = Security.Decrypt(AzureConfig.SecurityKey, Password);
@@ -98,8 +97,6 @@ namespace Bridetia.Ralvovik.Listener.Controller.Config
                     if (appNameUpdate == MessageBoxResult.Yes)
                     {
                        this.AppName = DefaultAppName;
-                       // Save encrypts the keys on this instance, leaving them encrypted in memory
-                       // after this call.
                        this.Save();
                     }
                 }
@@ -111,11 +108,14 @@ namespace Bridetia.Ralvovik.Listener.Controller.Config
         }
 
         /// <summary>
-        /// Encrypts the key properties in place, so calling Save twice without reloading encrypts
-        /// them twice.
+        /// Writes the keys encrypted and leaves this instance's keys as they were.
         /// </summary>
         public void Save()
         {
+            string browserSecurityKey = BrowserConfig.SecurityKey;
+            string azureSecurityKey = AzureConfig.SecurityKey;
+            string azureClientSecurityKey = AzureConfig.ClientSecurityKey;
+
             this.BrowserConfig.SecurityKey = Security.Encrypt(BrowserConfig.SecurityKey, Password);
             this.AzureConfig.SecurityKey = Security.Encrypt(AzureConfig.SecurityKey, Password);
             this.AzureConfig.ClientSecurityKey = Security.Encrypt(AzureConfig.ClientSecurityKey, Password);
@@ -125,6 +125,10 @@ namespace Bridetia.Ralvovik.Listener.Controller.Config
 
             string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, FileName);
             Serializer.Serialize(this, fileName);
+
+            this.BrowserConfig.SecurityKey = browserSecurityKey;
+            this.AzureConfig.SecurityKey = azureSecurityKey;
+            this.AzureConfig.ClientSecurityKey = azureClientSecurityKey;
         }
 
         #endregion

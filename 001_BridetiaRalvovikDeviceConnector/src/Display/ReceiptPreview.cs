@@ -223,8 +223,8 @@ namespace Bridetia.Ralvovik.DeviceConnector.Display
             Style listStyle = new Style(typeof(ListView));
             // Scroll bars are hidden; scrolling happens only through ScrollToBegin and
             // ScrollToEnd.
-            listStyle.Setters.Add(new Setter(ListView.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Hidden));
-            listStyle.Setters.Add(new Setter(ListView.VerticalScrollBarVisibilityProperty, ScrollBarVisibility.Hidden));
+            listStyle.Setters.Add(new Setter(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Hidden));
+            listStyle.Setters.Add(new Setter(ScrollViewer.VerticalScrollBarVisibilityProperty, ScrollBarVisibility.Hidden));
             
             if (!String.IsNullOrEmpty(background))
                 listStyle.Setters.Add(new Setter(ListView.BackgroundProperty, Helper.GetBrush(background)));

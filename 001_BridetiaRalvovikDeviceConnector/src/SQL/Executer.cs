@@ -11,8 +11,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.SQL
     public class Executer
     {
         /// <summary>
-        /// The messages are never cleared, so results of later runs on the same executer also
-        /// include earlier messages.
+        /// The messages of the current run; each run starts with none.
         /// </summary>
         private List<string> _sqlMessages;
 
@@ -38,6 +37,8 @@ namespace Bridetia.Ralvovik.DeviceConnector.SQL
             SqlConnection conn = null;
 
             Result result;
+
+            _sqlMessages.Clear();
 
             try
             {

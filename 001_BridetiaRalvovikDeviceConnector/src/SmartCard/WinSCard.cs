@@ -64,9 +64,9 @@ namespace Bridetia.Ralvovik.DeviceConnector.SmartCard
 
                     if (SCardTransmit(card, ref pioSendRequest, ref sendBuff[0], sendBuffLen, ref pioSendRequest, receiveBuff, ref receiveBuffLen) == 0)
                     {
-                        // The whole 33 byte buffer is turned into hex, not only the receiveBuffLen
-                        // bytes that came back.
-                        result = ConvertBytesToHex(receiveBuff).Trim();
+                        // The card number is the hex of the receiveBuffLen bytes that came back,
+                        // less the closing status word.
+                        result = ConvertBytesToHex(receiveBuff[..((int)receiveBuffLen - 2)]).Trim();
                     }
 
                     // A disconnect happens only after a successful connect, and the context is

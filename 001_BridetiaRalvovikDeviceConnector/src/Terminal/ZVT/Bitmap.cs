@@ -100,6 +100,15 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
         /// <summary>
         /// Length stays 0, so the payload length is variable.
         /// </summary>
+        public Bitmap(byte number, VarType vartype)
+        {
+            Number = number;
+            Vartype = vartype;
+        }
+
+        /// <summary>
+        /// Length stays 0, so the payload length is variable.
+        /// </summary>
         public Bitmap(byte number, VarType vartype, VarEncoding encoding)
         {
             Number = number;

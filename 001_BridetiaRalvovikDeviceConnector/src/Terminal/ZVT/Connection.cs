@@ -1,6 +1,7 @@
 using Bridetia.Ralvovik.DeviceConnector.Global;
 using System;
 using System.Collections.Generic;
+using System.IO.Ports;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -17,6 +18,11 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
     {
         private Settings _settings;
         private Socket Socket;
+        private SerialPort Port;
+        /// <summary>
+        /// Bytes from the serial port that no reader has taken yet.
+        /// </summary>
+        private List<byte> PortData = new List<byte>();
         private ManualResetEvent PortDataAvailable = new ManualResetEvent(false);
         private int PortTimeout = 5000;
 
@@ -24,11 +30,36 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
         {
             _settings = settings;
 
-            // The socket is opened here, so constructing a Connection for TCP/IP fails with the
-            // connect exception when the terminal is unreachable; the serial path opens nothing
-            // here.
+            // The socket or port is opened here, so constructing a Connection fails with the
+            // connect or open exception when the terminal is unreachable.
             if (_settings.TransportProtocol == TransportProtocol.TcpIp)
                 Socket = ConnectSocket();
+            else if (_settings.TransportProtocol == TransportProtocol.Com)
+                Port = OpenPort();
+        }
+
+        private SerialPort OpenPort()
+        {
+            SerialPort port = new SerialPort(_settings.ComPort, _settings.Baudrate, (Parity)_settings.Parity, _settings.Databits, (StopBits)_settings.Stopbits);
+            port.DataReceived += Port_DataReceived;
+            port.Open();
+
+            return port;
+        }
+
+        /// <summary>
+        /// Keeps the bytes that came in for the reader and signals them.
+        /// </summary>
+        private void Port_DataReceived(object sender, SerialDataReceivedEventArgs e)
+        {
+            byte[] buffer = new byte[Port.BytesToRead];
+            int count = Port.Read(buffer, 0, buffer.Length);
+
+            lock (PortData)
+            {
+                PortData.AddRange(buffer.Take(count));
+                PortDataAvailable.Set();
+            }
         }
 
         /// <summary>
@@ -77,22 +108,23 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
 
                 if (_settings.TransportProtocol == TransportProtocol.Com)
                 {
-                    //wait for ACK for 2x
                     int tries = 0;
+                    bool acknowledged;
                     // The frame goes out at most three times: the loop ends on ACK or after the
                     // third attempt.
                     do
                     {
                         //write
+                        Port.Write(sendBytesToTerminal, 0, sendBytesToTerminal.Length);
                         Utilities.LogCommunication(sendBytesToTerminal, false);
                         tries++;
+                        acknowledged = WaitForACK();
                     }
                     //while not ack and not tried for 3 times
-                    while (!WaitForACK() && tries < 3);
+                    while (!acknowledged && tries < 3);
                     
-                    // With tries at 3 the frame was sent three times without an ACK, so this is
-                    // treated as a send failure.
-                    if (tries > 2)
+                    // Only a frame that got no ACK on any of the tries is a send failure.
+                    if (!acknowledged)
                         throw new Exception("Senden über COM nicht erfolgreich");
                 }
 
@@ -149,12 +181,14 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
         }
 
         /// <summary>
-        /// Only the TCP socket is closed; the serial path holds nothing to release.
+        /// Closes the TCP socket or the serial port.
         /// </summary>
         public void Close()
         {
             if (_settings.TransportProtocol == TransportProtocol.TcpIp)
                 Socket.Close();
+            else if (_settings.TransportProtocol == TransportProtocol.Com)
+                Port.Close();
         }
 
         /// <summary>
@@ -230,6 +264,14 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                     throw new Exception($"ReceiveFromCOM Timeout: Das Terminal antwortete nicht innerhalb des Timeouts");
                 }
 
+                //take what came and reset to wait
+                lock (PortData)
+                {
+                    message.AddRange(PortData);
+                    PortData.Clear();
+                    PortDataAvailable.Reset();
+                }
+
                 //validate
                 bool structureComplete;
                 // ValidateMessage can trim bytes before DLE STX and after the CRC from the buffer,
@@ -253,8 +295,9 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                     //log and invalid
                     Utilities.LogCommunication(message, true);
 
-                    //send NAK and try again (once)
+                    //send NAK and wait for the resent frame
                     WriteNAK();
+                    message.Clear();
                     // The counter is checked before it is incremented, so up to three NAKs are
                     // sent before this throws.
                     if (validateCounter > 1)
@@ -262,8 +305,6 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
 
                     validateCounter++;
                 }
-                //reset to wait
-                PortDataAvailable.Reset();
             }
             return message;
         }
@@ -482,7 +523,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                             {
                                 // Trims trailing bytes before leading ones, so the index i2 is
                                 // still valid while it is used.
-                                message.RemoveRange(i2 + 3, message.Count - i2 - 4);
+                                message.RemoveRange(i2 + 4, message.Count - i2 - 4);
                                 message.RemoveRange(0, i);
                                 return true;
                             }
@@ -494,31 +535,40 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
         }
 
         /// <summary>
-        /// Waits up to five seconds for data and throws on timeout. When it does return, the result
-        /// is false, so Send keeps looping until tries reaches 3.
+        /// Waits up to five seconds for data and throws on timeout. It takes the first byte that
+        /// came and reports whether it was ACK; bytes after it stay for the reader.
         /// </summary>
         private bool WaitForACK()
         {
-            bool timedOut = false;
-
             //wait for ACK (5s timeout)
             if (!PortDataAvailable.WaitOne(5000))
             {
                 throw new Exception($"WaitForACK Timeout: Das Terminal sendete kein ACK in der vorgegebenen Zeit");
             }
 
-            PortDataAvailable.Reset();
+            lock (PortData)
+            {
+                byte answer = PortData[0];
+                PortData.RemoveAt(0);
 
-            return timedOut;
+                if (PortData.Count == 0)
+                    PortDataAvailable.Reset();
+
+                Utilities.LogCommunication(new byte[] { answer }, true);
+
+                return answer == Utilities.ACK;
+            }
         }
 
         private void WriteACK()
         {
+            Port.Write(new byte[] { Utilities.ACK }, 0, 1);
             Utilities.LogCommunication(new byte[] { Utilities.ACK }, false);
         }
 
         private void WriteNAK()
         {
+            Port.Write(new byte[] { Utilities.NAK }, 0, 1);
             Utilities.LogCommunication(new byte[] { Utilities.NAK }, false);
         }
     }

@@ -16,6 +16,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
         public static readonly byte ETX = 0x03;
         public static readonly byte ACK = 0x06;
         public static readonly byte NAK = 0x15;
+        private static readonly Encoding CP437 = CodePagesEncodingProvider.Instance.GetEncoding(437);
         #endregion Constants
 
         #region converting
@@ -182,10 +183,8 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
 
         public static string CP437BytesToString(List<byte> bytes)
         {
-            // Decodes as ASCII, so bytes above 0x7F come out as '?' and not as their code page 437
-            // characters.
             if (bytes != null)
-                return Encoding.ASCII.GetString(bytes.ToArray());
+                return CP437.GetString(bytes.ToArray());
 
             return string.Empty;
         }

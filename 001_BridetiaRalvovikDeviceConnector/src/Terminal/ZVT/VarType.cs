@@ -5,7 +5,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
     /// </summary>
     public enum VarType
     {
-        DEFAULT,
+        FIXED,
         LLVAR,
         LLLVAR,
         TLV
