@@ -1,4 +1,4 @@
-// Starts the SQL Server stand-in (TdsServer) until standard input ends or Ctrl+C.
+// Starts the SQL Server stand-in (TdsServer) and serves until the process is stopped.
 using System;
 
 namespace SqlServerStandIn
