@@ -111,11 +111,6 @@ namespace Bridetia.Ralvovik.Tests
             receiver.Close();
         }
 
-        private static byte ReadByte(SerialPort port)
-        {
-            return (byte)port.ReadByte();
-        }
-
         /// <summary>
         /// Reads one frame up to DLE ETX and its two CRC bytes (the data holds no DLE ETX).
         /// </summary>
@@ -123,7 +118,7 @@ namespace Bridetia.Ralvovik.Tests
         {
             var frame = new List<byte>();
             while (frame.Count < 4 || frame[frame.Count - 4] != 0x10 || frame[frame.Count - 3] != 0x03)
-                frame.Add(ReadByte(port));
+                frame.Add((byte)port.ReadByte());
             return frame.ToArray();
         }
 
@@ -147,11 +142,11 @@ namespace Bridetia.Ralvovik.Tests
 
                 Task<ResponseAPDU> receive = Task.Run(() => connection.Receive());
                 terminal.Write(bad, 0, bad.Length);
-                Assert.Equal(NAK, ReadByte(terminal));
+                Assert.Equal(NAK, (byte)terminal.ReadByte());
                 // A byte after the frame is trimmed, and the frame keeps both CRC bytes.
                 byte[] goodWithTrailer = good.Append((byte)0x00).ToArray();
                 terminal.Write(goodWithTrailer, 0, goodWithTrailer.Length);
-                Assert.Equal(ACK, ReadByte(terminal));
+                Assert.Equal(ACK, (byte)terminal.ReadByte());
                 Assert.Equal(StatusData.Skip(3), (await receive).Bitmaps["Amount"].Data);
                 connection.Close();
 
@@ -160,7 +155,7 @@ namespace Bridetia.Ralvovik.Tests
                 for (int i = 0; i < 3; i++)
                 {
                     terminal.Write(bad, 0, bad.Length);
-                    Assert.Equal(NAK, ReadByte(terminal));
+                    Assert.Equal(NAK, (byte)terminal.ReadByte());
                 }
                 await Assert.ThrowsAnyAsync<Exception>(() => receive);
             }
