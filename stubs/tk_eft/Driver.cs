@@ -14,6 +14,7 @@ namespace tk_eft
         private const int StandInCardBrand = 1;
 
         private bool _connected;
+        private bool _open;
         private string _command;
         private int _amount;
         private bool _transactionApproved;
@@ -53,32 +54,34 @@ namespace tk_eft
 
         public int Open()
         {
-            if (!_connected || string.IsNullOrEmpty(ECRId) || string.IsNullOrEmpty(DeviceId))
-                return 1;
+            _open = _connected && !string.IsNullOrEmpty(ECRId) && !string.IsNullOrEmpty(DeviceId);
 
-            return 0;
+            return _open ? 0 : 1;
         }
 
         public int Transaction(string command, int amount, int options)
         {
             _command = command;
             _amount = amount;
-            _transactionApproved = amount > 0;
+            _transactionApproved = _open && amount > 0;
 
             return _transactionApproved ? 0 : 2;
         }
 
         /// <summary>
-        /// Books the last approved transaction when commit is true; anything else books nothing.
+        /// Books the last approved transaction when commit is true and the terminal is open; anything
+        /// else books nothing, and gives no slip while the terminal is not open.
         /// </summary>
         public int Commit(bool commit)
         {
-            bool book = commit && _transactionApproved;
+            bool book = _open && commit && _transactionApproved;
             _transactionApproved = false;
 
             if (!book)
             {
                 CommitedAmount = 0;
+                if (!_open)
+                    m_receiptText = m_receiptMerchantText = null;
                 return 3;
             }
 
@@ -102,10 +105,17 @@ namespace tk_eft
         }
 
         /// <summary>
-        /// The closing slip counts the bookings since the last balance, which then start again.
+        /// The closing slip counts the bookings since the last balance, which then start again; a terminal
+        /// that is not open gives no slip.
         /// </summary>
         public int Balance()
         {
+            if (!_open)
+            {
+                m_receiptMerchantText = null;
+                return 4;
+            }
+
             m_receiptMerchantText = string.Format("Closing\nTerminal {0}\nTransactions {1}\nTotal {2} {3}", DeviceId, _bookedCount, FormatAmount(_bookedTotal), Currency);
             _bookedCount = 0;
             _bookedTotal = 0;
@@ -115,18 +125,19 @@ namespace tk_eft
 
         public int Close()
         {
+            _open = false;
             return 0;
         }
 
         public int Disconnect()
         {
-            _connected = false;
+            _connected = _open = false;
             return 0;
         }
 
         public void Dispose()
         {
-            _connected = false;
+            _connected = _open = false;
         }
 
         private static string FormatAmount(int amount)
