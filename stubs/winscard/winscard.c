@@ -15,6 +15,11 @@
 #define SCARD_E_INVALID_PARAMETER   ((int32_t)0x80100004)
 #define SCARD_E_INSUFFICIENT_BUFFER ((int32_t)0x80100008)
 #define SCARD_E_NO_SMARTCARD        ((int32_t)0x8010000C)
+#define SCARD_E_PROTO_MISMATCH      ((int32_t)0x8010000F)
+
+#define SCARD_SHARE_DIRECT          3
+#define SCARD_PROTOCOL_UNDEFINED    0
+#define SCARD_PROTOCOL_T1           2
 
 #define MAX_UID 32
 
@@ -28,6 +33,7 @@ typedef struct
 {
     unsigned char uid[MAX_UID];
     uint32_t uidLength;
+    uint32_t protocol;
 } Card;
 
 static int context_marker;
@@ -46,7 +52,8 @@ int32_t SCardReleaseContext(intptr_t context)
     return context == (intptr_t)&context_marker ? SCARD_S_SUCCESS : SCARD_E_INVALID_HANDLE;
 }
 
-/* Reads the UID of the card on the reader from the file named by the reader. */
+/* Reads the UID of the card on the reader from the file named by the reader. The card speaks T=1;
+ * in direct mode no protocol is negotiated, so the active protocol stays undefined. */
 int32_t SCardConnect(intptr_t context, const char *readerName, uint32_t shareMode, uint32_t preferredProtocols,
                      intptr_t *card, intptr_t *activeProtocol)
 {
@@ -54,6 +61,9 @@ int32_t SCardConnect(intptr_t context, const char *readerName, uint32_t shareMod
         return SCARD_E_INVALID_HANDLE;
     if (readerName == NULL || card == NULL || activeProtocol == NULL)
         return SCARD_E_INVALID_PARAMETER;
+
+    if (shareMode != SCARD_SHARE_DIRECT && (preferredProtocols & SCARD_PROTOCOL_T1) == 0)
+        return SCARD_E_PROTO_MISMATCH;
 
     FILE *file = fopen(readerName, "r");
     if (file == NULL)
@@ -86,8 +96,9 @@ int32_t SCardConnect(intptr_t context, const char *readerName, uint32_t shareMod
         return SCARD_E_NO_SMARTCARD;
     }
 
+    connected->protocol = shareMode == SCARD_SHARE_DIRECT ? SCARD_PROTOCOL_UNDEFINED : SCARD_PROTOCOL_T1;
     *card = (intptr_t)connected;
-    *activeProtocol = preferredProtocols;
+    *activeProtocol = connected->protocol;
     return SCARD_S_SUCCESS;
 }
 
@@ -100,7 +111,8 @@ int32_t SCardDisconnect(intptr_t card, int32_t disposition)
     return SCARD_S_SUCCESS;
 }
 
-/* Answers GET DATA (FF CA 00 00 00) with the UID and 90 00; any other command with 6D 00. */
+/* Answers GET DATA (FF CA 00 00 00) with the UID and 90 00; any other command with 6D 00. A send
+ * request that is not for the card's active protocol is refused. */
 int32_t SCardTransmit(intptr_t card, SCARD_IO_REQUEST *sendPci, const unsigned char *sendBuffer, uint32_t sendLength,
                       SCARD_IO_REQUEST *receivePci, unsigned char *receiveBuffer, uint32_t *receiveLength)
 {
@@ -109,8 +121,10 @@ int32_t SCardTransmit(intptr_t card, SCARD_IO_REQUEST *sendPci, const unsigned c
 
     if (connected == NULL)
         return SCARD_E_INVALID_HANDLE;
-    if (sendBuffer == NULL || receiveBuffer == NULL || receiveLength == NULL)
+    if (sendPci == NULL || sendBuffer == NULL || receiveBuffer == NULL || receiveLength == NULL)
         return SCARD_E_INVALID_PARAMETER;
+    if (connected->protocol == SCARD_PROTOCOL_UNDEFINED || sendPci->dwProtocol != connected->protocol)
+        return SCARD_E_PROTO_MISMATCH;
 
     if (sendLength == sizeof(getData) && memcmp(sendBuffer, getData, sizeof(getData)) == 0)
     {

@@ -45,9 +45,9 @@ namespace Bridetia.Ralvovik.DeviceConnector.SmartCard
 
             if (SCardEstablishContext(SCARD_SCOPE_SYSTEM, IntPtr.Zero, IntPtr.Zero, out context) == 0)
             {
-                // The card is opened in direct share mode with T1 as the preferred protocol, and
-                // the protocol actually chosen is passed on to the transmit call.
-                if (SCardConnect(context, readerName, SCARD_SHARE_DIRECT, SCARD_PROTOCOL_T1, ref card, ref activeProtocol) == 0)
+                // The card is opened in shared mode with T1 as the preferred protocol, and the
+                // protocol negotiated is passed on to the transmit call.
+                if (SCardConnect(context, readerName, SCARD_SHARE_SHARED, SCARD_PROTOCOL_T1, ref card, ref activeProtocol) == 0)
                 {
                     SCARD_IO_REQUEST pioSendRequest;
                     pioSendRequest.dwProtocol = (uint)activeProtocol;
