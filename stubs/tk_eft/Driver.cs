@@ -70,7 +70,8 @@ namespace tk_eft
 
         /// <summary>
         /// Books the last approved transaction when commit is true and the terminal is open; anything
-        /// else books nothing, and gives no slip while the terminal is not open.
+        /// else books nothing, and gives no slip while the terminal is not open. A rollback (commit
+        /// false) on an open terminal succeeds.
         /// </summary>
         public int Commit(bool commit)
         {
@@ -82,7 +83,7 @@ namespace tk_eft
                 CommitedAmount = 0;
                 if (!_open)
                     m_receiptText = m_receiptMerchantText = null;
-                return 3;
+                return _open && !commit ? 0 : 3;
             }
 
             if (!_refNumberGiven)

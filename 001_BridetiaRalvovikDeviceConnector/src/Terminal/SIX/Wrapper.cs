@@ -29,7 +29,10 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.SIX
     {
         public string Login(string ecrId, string currency, string language, string tid, int options)
         {
-            // A new driver replaces any earlier one without the earlier one being closed first.
+            // An earlier driver is closed and released before a new one replaces it.
+            if (DriverStorage.EFT != null)
+                Logout();
+
             DriverStorage.EFT = new Driver();
 
             Result result = new Result();
@@ -67,6 +70,8 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.SIX
                 catch (Exception)
                 {
                 }
+
+                DriverStorage.EFT = null;
             }
 
             return JsonSerializer.Serialize(result);
@@ -88,9 +93,11 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.SIX
                 result.Code = DriverStorage.EFT.Transaction(command, amount, options);
                 // The code waits two seconds between Transaction and Commit.
                 System.Threading.Thread.Sleep(2000);
-                // The commit succeeds only if the transaction returned 0, and Code is then
-                // replaced by the result of Commit.
-                result.Code = DriverStorage.EFT.Commit(result.Code == 0);
+                // The transaction is committed only if it returned 0, and rolled back otherwise;
+                // Code is replaced by the result of Commit only after a successful transaction.
+                int commitCode = DriverStorage.EFT.Commit(result.Code == 0);
+                if (result.Code == 0)
+                    result.Code = commitCode;
                 result.Amount = DriverStorage.EFT.CommitedAmount;
                 result.Currency = DriverStorage.EFT.Currency;
                 result.TID = DriverStorage.EFT.TerminalId;
