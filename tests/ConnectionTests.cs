@@ -76,6 +76,34 @@ namespace Bridetia.Ralvovik.Tests
             listener.Stop();
         }
 
+        [Fact]
+        public async Task TcpReplyCutShortThrowsInsteadOfWaiting()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var settings = new Settings { TransportProtocol = TransportProtocol.TcpIp, IpAddress = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port };
+            // Five data bytes announced, two sent.
+            byte[] cut = { 0x04, 0x0F, 0x05, 0x27, 0x00 };
+
+            var connection = new Connection(settings);
+            using (Socket terminal = listener.AcceptSocket())
+            {
+                connection.SetTimeout(300);
+                terminal.Send(cut);
+                await Assert.ThrowsAsync<IOException>(() => Task.Run(() => connection.Receive()).WaitAsync(TimeSpan.FromSeconds(10)));
+            }
+
+            connection = new Connection(settings);
+            using (Socket terminal = listener.AcceptSocket())
+            {
+                connection.SetTimeout(5000);
+                terminal.Send(cut);
+                terminal.Close();
+                await Assert.ThrowsAsync<EndOfStreamException>(() => Task.Run(() => connection.Receive()).WaitAsync(TimeSpan.FromSeconds(10)));
+            }
+            listener.Stop();
+        }
+
         /// <summary>
         /// Starts socat with two linked pseudo-terminals and gives their paths.
         /// </summary>

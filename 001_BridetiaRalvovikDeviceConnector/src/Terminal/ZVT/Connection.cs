@@ -68,16 +68,18 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
         /// </summary>
         public Socket ConnectSocket()
         {
+            Socket s = null;
             try
             {
                 IPAddress ipAddress = IPAddress.Parse(_settings.IpAddress);
-                Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 s.Connect(ipAddress, _settings.Port);
 
                 return s;
             }
             catch
             {
+                s?.Close();
                 Utilities.Log($"Verbindung zum Terminal konnte nicht hergestellt werden.", true, true);
                 throw;
             }
@@ -193,16 +195,18 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
 
         /// <summary>
         /// Reads one APDU: two command bytes and a length byte, then the data. For example, 80 00
-        /// 00 is a complete reply with no data.
+        /// 00 is a complete reply with no data. Each part is read in full; a read that waits longer
+        /// than the receive timeout, or a connection that ends first, throws.
         /// </summary>
         private List<byte> ReceiveFromSocket()
         {
             //receive and build answer
             List<byte> answer = new List<byte>();
+            NetworkStream stream = new NetworkStream(Socket);
 
             //receive first 3 bytes
             byte[] firstBytes = new byte[3];
-            Socket.Receive(firstBytes);
+            stream.ReadExactly(firstBytes);
             answer.AddRange(firstBytes);
 
             //if >255 extra bytes for length
@@ -212,7 +216,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
             if (firstBytes[2] == 0xFF)
             {
                 byte[] extraBytes = new byte[2];
-                Socket.Receive(extraBytes);
+                stream.ReadExactly(extraBytes);
                 answer.AddRange(extraBytes);
 
                 baLength = BitConverter.ToUInt16(extraBytes, 0);
@@ -225,16 +229,8 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
             //get rest bytes
             if (baLength != 0)
             {
-                // Waits until the whole data block is buffered so the single Receive below gets
-                // every byte. With no receive timeout, this loop never ends if the terminal sends
-                // fewer bytes than announced.
-                while (Socket.Available < baLength)
-                {
-                    Thread.Sleep(10);
-                }
-
                 byte[] rest = new byte[baLength];
-                Socket.Receive(rest);
+                stream.ReadExactly(rest);
                 answer.AddRange(rest.ToList());
             }
 
@@ -487,19 +483,19 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
         }
 
         /// <summary>
-        /// Removes DLE STX from the front and DLE ETX plus the two CRC bytes from the end, then
-        /// undoes the DLE doubling.
+        /// Removes DLE STX from the front, undoes the DLE doubling while the CRC bytes still hold
+        /// the last two positions, then removes DLE ETX and the two CRC bytes from the end.
         /// </summary>
         private void UnbuildMessage(List<byte> message)
         {
             //remove start DLE and STX
             message.RemoveRange(0, 2);
             
-            //remove ending DLE, ETX and CRC
-            message.RemoveRange(message.Count - 4, 4);
-            
             //remove mask DLEs
             RemoveMaskDLEs(message);
+            
+            //remove ending DLE, ETX and CRC
+            message.RemoveRange(message.Count - 4, 4);
         }
 
         /// <summary>
