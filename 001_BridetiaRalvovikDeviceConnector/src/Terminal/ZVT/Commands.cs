@@ -157,6 +157,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
             // intermediate status and image acknowledgements.
             List<ResponseAPDU> handoverable = new List<ResponseAPDU>();
             IntermediateStatusHandling intStatHandling = null;
+            Connection connection = null;
 
             try
             {
@@ -170,7 +171,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
 
                 // A new connection is opened for every command and closed after the final
                 // response.
-                var connection = new Connection(settings);
+                connection = new Connection(settings);
 
                 // Only a short wait is needed for the acknowledgement of the command that was just
                 // sent.
@@ -189,7 +190,8 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                     if (Global.ConnectionStatus.IsCancellationRequested())
                     {
                         // A cancellation before receiving ends the loop without sending anything
-                        // back. result is still true at this point.
+                        // back, and the command counts as failed.
+                        result = false;
                         break;
                     }
 
@@ -217,6 +219,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                         // Answers the frame that was just received with a negative acknowledge
                         // instead of a positive one, so the terminal ends the transaction.
                         connection.Send(new NegativeAcknowledgeAPDU((byte)0x66));
+                        result = false;
                         break;
                     }
 
@@ -286,8 +289,8 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                 }
                 while (result && responseAPDU.CommandType != apdu.FinalResponse);
 
-                // Not reached when Receive or Send throws. The catch block does not close the
-                // connection.
+                // Not reached when Receive or Send throws; the catch block closes the connection
+                // then.
                 connection.Close();
 
                 if (IntermediateStatusWindow.settings.ShowIntermediateStatus && intStatHandling != null)
@@ -300,6 +303,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
             catch (Exception e)
             {
                 Utilities.Log(e);
+                connection?.Close();
 
                 if (IntermediateStatusWindow.settings.ShowIntermediateStatus && intStatHandling != null)
                 {
@@ -751,8 +755,10 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                     if (totalSentImgLen + maxAPDULen > totalImgLength)
                     {
                         data = base64.Substring(totalSentImgLen);
-                        // Die Kopie des apdu-Bildarrays für die Unterschriftenabfrage muss auch bis zum Ende gefüllt werden
-                        Array.Copy(rawImageData, totalSentImgLen, rawImageDataSent, totalSentImgLen, totalImgLength - totalSentImgLen);
+                        // An Ingenico chunk carries only its own raw bytes. Skip and Take stay
+                        // within the raw data, which is shorter than the base64 text that other
+                        // terminals count.
+                        rawImageDataSent = rawImageData.Skip(totalSentImgLen).ToArray();
                         if (withSignature)
                         {
                             apdu.FinalResponse = CommandType.LastImage;
@@ -761,7 +767,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                     else
                     {
                         data = base64.Substring(totalSentImgLen, maxAPDULen);
-                        Array.Copy(rawImageData, totalSentImgLen, rawImageDataSent, totalSentImgLen, maxAPDULen);
+                        rawImageDataSent = rawImageData.Skip(totalSentImgLen).Take(maxAPDULen).ToArray();
                     }
                 }
                 // Geht das Bild in diese eine APDU rein ...
