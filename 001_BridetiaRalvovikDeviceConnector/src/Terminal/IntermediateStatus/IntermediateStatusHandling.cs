@@ -24,16 +24,17 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.IntermediateStatus
         private Thread _thread;
 
         /// <summary>
+        /// Set when the window is to be closed before its thread has made it
+        /// </summary>
+        private bool _closeRequested;
+
+        /// <summary>
         /// Create a new intermediate status handling class
         /// </summary>
         public IntermediateStatusHandling()
         {
             _window = null;
-            // A Thread can be started only once, so after the window has been closed, Start would
-            // throw when it is shown again.
-            _thread = new Thread(ShowWindow);
-            _thread.SetApartmentState(ApartmentState.STA);
-            _thread.IsBackground = true;
+            _thread = null;
         }
        
         /// <summary>
@@ -48,8 +49,13 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.IntermediateStatus
             {
                 if (_window == null)
                 {
-                    if (!_thread.IsAlive)
+                    if (_thread == null || !_thread.IsAlive)
                     {
+                        // A Thread can be started only once, so each showing gets a new one.
+                        _thread = new Thread(ShowWindow);
+                        _thread.SetApartmentState(ApartmentState.STA);
+                        _thread.IsBackground = true;
+                        _closeRequested = false;
                         _thread.Start(text);
                     }
                 }
@@ -74,6 +80,11 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.IntermediateStatus
                     // This waits until ShowDialog has returned on the window thread.
                     _thread.Join();
                 }
+                else if (_thread != null && _thread.IsAlive)
+                {
+                    // The window is still being made; its thread ends without showing it.
+                    _closeRequested = true;
+                }
             }
         }
          
@@ -83,16 +94,26 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.IntermediateStatus
         /// <param name="data">If not null, data to show</param>
         private void ShowWindow(object data)
         {
-            // This field is assigned on the window thread without the lock.
-            _window = new IntermediateStatusWindow();
-            _window.Initialize();
+            IntermediateStatusWindow window = new IntermediateStatusWindow();
+            window.Initialize();
 
             if (data != null)
             {
-                _window.SetStatusText(data as string);
+                window.SetStatusText(data as string);
             }
 
-            _window.ShowDialog();
+            // The field is assigned under the lock, unless a close came while the window was made.
+            lock (_syncObject)
+            {
+                if (_closeRequested)
+                {
+                    return;
+                }
+
+                _window = window;
+            }
+
+            window.ShowDialog();
         }        
     }
 }

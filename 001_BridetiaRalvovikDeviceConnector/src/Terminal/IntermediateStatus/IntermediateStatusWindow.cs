@@ -40,11 +40,11 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.IntermediateStatus
         {
             var screen = (System.Windows.Forms.Screen)null;
 
-            // A ScreenNo outside the range of AllScreens throws IndexOutOfRangeException.
+            // A ScreenNo beyond the attached screens gives no screen.
             if (settings.ScreenNo < 0)
                 screen = System.Windows.Forms.Screen.AllScreens.Where(s => s.Primary).FirstOrDefault();
             else
-                screen = System.Windows.Forms.Screen.AllScreens[settings.ScreenNo];
+                screen = System.Windows.Forms.Screen.AllScreens.ElementAtOrDefault(settings.ScreenNo);
 
             // Without a screen, the window keeps its default size and position.
             if (screen != null)
@@ -64,10 +64,10 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.IntermediateStatus
                 else
                     this.Width = settings.WindowWidth;
 
-                // Left and Top are half of the start edge plus the size left over. For example,
+                // Left and Top are the start edge plus half of the size left over. For example,
                 // with Top 0, height 1000 and window height 800, Top is 100.
-                this.Top = (screen.WorkingArea.Top + screen.WorkingArea.Height - this.Height) / 2;
-                this.Left = (screen.WorkingArea.Left + screen.WorkingArea.Width - this.Width) / 2;
+                this.Top = screen.WorkingArea.Top + (screen.WorkingArea.Height - this.Height) / 2;
+                this.Left = screen.WorkingArea.Left + (screen.WorkingArea.Width - this.Width) / 2;
             }
 
             StackPanel stackPanel = new StackPanel();
@@ -81,7 +81,9 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.IntermediateStatus
                 _intermediateStatusCaption.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
                 _intermediateStatusCaption.VerticalAlignment = System.Windows.VerticalAlignment.Center;
                 _intermediateStatusCaption.TextWrapping = TextWrapping.WrapWithOverflow;
-                _intermediateStatusCaption.FontSize = settings.FontSize;
+                // Without a font size the default one stays.
+                if (settings.FontSize > 0)
+                    _intermediateStatusCaption.FontSize = settings.FontSize;
                 _intermediateStatusCaption.FontWeight = FontWeights.Bold;
                 _intermediateStatusCaption.Text = settings.CaptionText;
                 _intermediateStatusCaption.FontFamily = Helper.GetFont(settings.FontFamily);
@@ -92,7 +94,8 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.IntermediateStatus
             _intermediateStatusText.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             _intermediateStatusText.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             _intermediateStatusText.TextWrapping = TextWrapping.WrapWithOverflow;
-            _intermediateStatusText.FontSize = settings.FontSize;
+            if (settings.FontSize > 0)
+                _intermediateStatusText.FontSize = settings.FontSize;
             // This placeholder is shown until SetStatusText is called.
             _intermediateStatusText.Text = "Zwischenstatustext";
             _intermediateStatusText.FontFamily = Helper.GetFont(settings.FontFamily);
