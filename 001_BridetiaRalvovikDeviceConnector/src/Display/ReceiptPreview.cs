@@ -229,6 +229,11 @@ namespace Bridetia.Ralvovik.DeviceConnector.Display
             if (!String.IsNullOrEmpty(background))
                 listStyle.Setters.Add(new Setter(ListView.BackgroundProperty, Helper.GetBrush(background)));
 
+            // The lists' own margin from BuildReceiptList would win over the style's, so it gives
+            // way to the requested one.
+            _itemList.ClearValue(ListView.MarginProperty);
+            _paymentList.ClearValue(ListView.MarginProperty);
+
             if (margin > 0)
                 listStyle.Setters.Add(new Setter(ListView.MarginProperty, new Thickness(margin)));
 

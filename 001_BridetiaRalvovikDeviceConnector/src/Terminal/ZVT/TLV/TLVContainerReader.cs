@@ -93,9 +93,13 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT.TLV
             tlv.RemoveRange(0, numberOfTagBytes);
 
             int dataLengthByteCount;
-            // GetLength returns 0 with a byte count of 0 for forms it does not support, so in that
-            // case nothing is removed here.
+            // GetLength returns 0 with a byte count of 0 for a length that is cut off or in a form
+            // it does not support; that throws here, so it is never read as an empty value.
             int dataLength = TLVContainerHelper.GetLength(tlv, out dataLengthByteCount);
+            if (dataLengthByteCount == 0)
+            {
+                throw new ArgumentException(String.Format("The length of tag '{0}' is missing or in an unsupported form.", Utilities.BytesToHexString(tag)));
+            }
             tlv.RemoveRange(0, dataLengthByteCount);
 
             // A length running past the data throws here, so it never reaches GetRange.

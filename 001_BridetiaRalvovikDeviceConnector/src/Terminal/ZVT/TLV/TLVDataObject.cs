@@ -143,12 +143,11 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT.TLV
                 //Every byte must have bit 8 set to '1' exept the last byte, which must have bit 8 set to '0'
                 for (int i = 1; i < TagNumber.Length - 1; i++)
                 {
-                    // Tag[i] is checked here directly, while the other checks use TagNumber. For
-                    // index 1 and above, bit 0x80 is the same in both.
+                    // Bit 8 is checked in Tag, since TagNumber drops it from every later byte.
                     result = result && ((Tag[i] & 0x80) == 0x80);
                 }
 
-                result = result && ((TagNumber[TagNumber.Length - 1] & 0x80) == 0x00);
+                result = result && ((Tag[Tag.Length - 1] & 0x80) == 0x00);
             }
 
             return result;
