@@ -99,20 +99,20 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                 throw new Exception(string.Format("APDU length of {0} bytes is higher than the maximum APDU length of {1} bytes.", Length, maxLength));
             }
 
-            int paddingLength = 0;
+            int headerLength = 0;
 
             // 255 itself cannot go in one byte, because FF marks the extended three-byte length
             // form.
             if (Length < 255)
             {
-                paddingLength = 3;
+                headerLength = 3;
             }
             else
             {
-                paddingLength = 5;
+                headerLength = 5;
             }
 
-            FinalAPDU = new byte[paddingLength + Length];
+            FinalAPDU = new byte[headerLength + Length];
 
             FinalAPDU[0] = ControlField[0];
             FinalAPDU[1] = ControlField[1];
@@ -125,14 +125,14 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
             {
                 // The extended length is written least significant byte first, so only the lower
                 // two bytes of the int are used.
-                byte[] hex_int = Utilities.GetBytesLSBFirst(Length);
+                byte[] lengthBytes = Utilities.GetBytesLSBFirst(Length);
                 FinalAPDU[2] = 0xFF;
-                FinalAPDU[3] = hex_int[0];
-                FinalAPDU[4] = hex_int[1];
+                FinalAPDU[3] = lengthBytes[0];
+                FinalAPDU[4] = lengthBytes[1];
             }
 
             for (int i = 0; i < Length; i++)
-                FinalAPDU[paddingLength + i] = DataBlock[i];
+                FinalAPDU[headerLength + i] = DataBlock[i];
 
             return true;
         }

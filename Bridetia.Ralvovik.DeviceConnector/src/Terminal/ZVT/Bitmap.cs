@@ -175,23 +175,23 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
 
             // Each length digit goes into the low nibble of a byte whose high nibble is F. For
             // example, 25 payload bytes give the prefix F2 F5.
-            byte first = 0xF0;
+            byte lengthDigit = 0xF0;
             // For sizes under 10 the tens digit stays 0, which gives F0.
             if (size > 9)
             {
-                first |= (byte)((size / 10) % 10);
+                lengthDigit |= (byte)((size / 10) % 10);
             }
             // Inserts at the front of the caller's list, so the payload moves back by one byte.
-            _data.Insert(0, first);
+            _data.Insert(0, lengthDigit);
 
-            first = 0xF0;
+            lengthDigit = 0xF0;
             // An empty list gives the prefix F0 F0.
             if (size > 0)
             {
-                first |= (byte)(size % 10);
+                lengthDigit |= (byte)(size % 10);
             }
             // Index 1 puts the units digit right after the tens digit.
-            _data.Insert(1, first);
+            _data.Insert(1, lengthDigit);
 
             // Length should be 0 here, or SetData would add zero padding in front of the F-prefix.
             SetData(_data);
@@ -208,28 +208,28 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
 
             // Three length digits as F-nibbles. For example, 125 bytes give F1 F2 F5, and 40 bytes
             // give F0 F4 F0.
-            byte first = 0xF0;
+            byte lengthDigit = 0xF0;
             if (size > 99)
             {
                 // Only a hundreds digit from 0 to 9 fits into the low nibble.
-                first |= (byte)((size / 100) % 100);
+                lengthDigit |= (byte)((size / 100) % 100);
             }
-            _data.Insert(0, first);
+            _data.Insert(0, lengthDigit);
 
-            first = 0xF0;
+            lengthDigit = 0xF0;
             if (size > 9)
             {
-                first |= (byte)((size / 10) % 10);
+                lengthDigit |= (byte)((size / 10) % 10);
             }
-            _data.Insert(1, first);
+            _data.Insert(1, lengthDigit);
 
-            first = 0xF0;
+            lengthDigit = 0xF0;
             if (size > 0)
             {
-                first |= (byte)(size % 10);
+                lengthDigit |= (byte)(size % 10);
             }
             // The prefix now fills indexes 0 to 2, followed by the payload.
-            _data.Insert(2, first);
+            _data.Insert(2, lengthDigit);
 
             SetData(_data);
         }
@@ -290,12 +290,9 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
             // Same low-nibble rule for three digits. For example, F1 F2 F5 gives 1*100 + 2*10 + 5
             // = 125.
             firstDigit = (byte)(firstDigit % 16);
-            int first = (int)firstDigit;
             secondDigit = (byte)(secondDigit % 16);
-            int second = (int)secondDigit;
             thirdDigit = (byte)(thirdDigit % 16);
-            int third = (int)thirdDigit;
-            Length = (first * 100) + (second * 10) + third;
+            Length = (firstDigit * 100) + (secondDigit * 10) + thirdDigit;
         }
     }
 }

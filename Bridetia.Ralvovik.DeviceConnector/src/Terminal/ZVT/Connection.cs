@@ -155,9 +155,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                 else if (_settings.TransportProtocol == TransportProtocol.Com)
                     receivedBytes = ReceiveFromCOM();
 
-                ResponseAPDU response = new ResponseAPDU(receivedBytes);
-
-                return response;
+                return new ResponseAPDU(receivedBytes);
             }
             catch (Exception e)
             {
@@ -210,7 +208,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
             answer.AddRange(firstBytes);
 
             //if >255 extra bytes for length
-            ushort baLength;
+            ushort dataLength;
             // A length byte of 0xFF means the real length follows as two bytes, low byte first;
             // for example, FF 2C 01 announces 300 data bytes.
             if (firstBytes[2] == 0xFF)
@@ -219,19 +217,19 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                 stream.ReadExactly(extraBytes);
                 answer.AddRange(extraBytes);
 
-                baLength = BitConverter.ToUInt16(extraBytes, 0);
+                dataLength = BitConverter.ToUInt16(extraBytes, 0);
             }
             else
             {
-                baLength = firstBytes[2];
+                dataLength = firstBytes[2];
             }
 
             //get rest bytes
-            if (baLength != 0)
+            if (dataLength != 0)
             {
-                byte[] rest = new byte[baLength];
+                byte[] rest = new byte[dataLength];
                 stream.ReadExactly(rest);
-                answer.AddRange(rest.ToList());
+                answer.AddRange(rest);
             }
 
             Utilities.LogCommunication(answer, true);

@@ -69,24 +69,23 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                 return;
             }
 
-            byte field1 = (byte)(attribute >> 4);
-            byte field2 = (byte)(attribute & 15);
-            Indent = field2;
+            byte styleFlags = (byte)(attribute >> 4);
+            Indent = attribute & 15;
 
             // A high nibble of zero means plain text, so no style flags are set.
-            if (field1 == 0)
+            if (styleFlags == 0)
             {
                 NormalText = true;
                 return;
             }
 
-            if ((field1 & (byte)ReceiptAttribute.Centered) != 0)
+            if ((styleFlags & (byte)ReceiptAttribute.Centered) != 0)
                 Centered = true;
 
-            if ((field1 & (byte)ReceiptAttribute.DoubleWidth) != 0)
+            if ((styleFlags & (byte)ReceiptAttribute.DoubleWidth) != 0)
                 DoubleWidth = true;
 
-            if ((field1 & (byte)ReceiptAttribute.DoubleHeight) != 0)
+            if ((styleFlags & (byte)ReceiptAttribute.DoubleHeight) != 0)
                 DoubleHeight = true;
         }
     }

@@ -47,14 +47,14 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
 
             TLVPrimitiveDataObject printPrimitive = new TLVPrimitiveDataObject(tlvAllowedPrint, tlvAllowedPrintValues);
 
-            TLVConstructedDataObject comm = new TLVConstructedDataObject(tlvAllowedCommands);
+            TLVConstructedDataObject allowedCommands = new TLVConstructedDataObject(tlvAllowedCommands);
 
             if (printOnPos)
             {
-                comm.Add(printPrimitive);
+                allowedCommands.Add(printPrimitive);
             }
 
-            TLVContainer.Add(comm);
+            TLVContainer.Add(allowedCommands);
         }
 
         private void TLVSetTerminalSpecific(TerminalType terminalType)

@@ -240,10 +240,10 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                     bytes.Dequeue();
 
                     // build int from LSB first ( https://me-ecr.atlassian.net/wiki/spaces/ZVT/pages/1212678162/LSB+-+least+significant+bit+first )
-                    int y = bytes.Dequeue();
-                    int x = bytes.Dequeue();
-                    x <<= 8;
-                    length = y | x;
+                    int lowByte = bytes.Dequeue();
+                    int highByte = bytes.Dequeue();
+                    highByte <<= 8;
+                    length = lowByte | highByte;
                 }
                 else
                 {
@@ -289,8 +289,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
         /// </summary>
         void SetCommandType()
         {
-            var class_ = GetClass();
-            switch (class_)
+            switch (GetClass())
             {
                 case 0x04:
                     switch (GetInstr())
@@ -368,11 +367,11 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
         {
             try
             {
-                int amount;
+                int value;
 
                 if (Bitmaps[key].Encoding == VarEncoding.BCD)
                 {
-                    amount = Utilities.BCDToInt(Bitmaps[key].Data);
+                    value = Utilities.BCDToInt(Bitmaps[key].Data);
                 }
                 else if (Bitmaps[key].Data.Count < 4)
                 {
@@ -381,13 +380,13 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                     {
                         bytes[i] = Bitmaps[key].Data[i];
                     }
-                    amount = BitConverter.ToInt32(bytes, 0);
+                    value = BitConverter.ToInt32(bytes, 0);
                 }
                 else
                 {
-                    amount = BitConverter.ToInt32(Bitmaps[key].Data.ToArray(), 0);
+                    value = BitConverter.ToInt32(Bitmaps[key].Data.ToArray(), 0);
                 }
-                return amount;
+                return value;
             }
             catch
             {

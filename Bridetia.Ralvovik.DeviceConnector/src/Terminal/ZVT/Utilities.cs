@@ -24,9 +24,9 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
         /// Formats bytes as uppercase two-digit hex; for example, 0x0A and 0xFF become "0AFF", or
         /// "0A,FF" with a ',' delimiter.
         /// </summary>
-        public static string BytesToHexString(byte bytes)
+        public static string BytesToHexString(byte value)
         {
-            return BytesToHexString(new byte[] { bytes });
+            return BytesToHexString(new byte[] { value });
         }
 
         public static string BytesToHexString(List<byte> bytes)

@@ -55,10 +55,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
         public string Login()
         {
             Result result = Commands.Login();
-
-            string test = ConvertResultToJson(result);
-
-            return test;
+            return ConvertResultToJson(result);
         }
 
         public string Logout()
