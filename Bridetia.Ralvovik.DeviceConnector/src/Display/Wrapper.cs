@@ -103,9 +103,9 @@ namespace Bridetia.Ralvovik.DeviceConnector.Display
             {
                 try
                 {
-                    ReceiptPosition p;
+                    ReceiptPosition receiptPosition;
                     // An unknown position name becomes None.
-                    EnumHelper.ConvertEnumByStringComparison(position, out p, ReceiptPosition.None);
+                    EnumHelper.ConvertEnumByStringComparison(position, out receiptPosition, ReceiptPosition.None);
 
                     // Malformed JSON throws here, before the old content is cleared, so the screen
                     // keeps the previous receipt.
@@ -113,7 +113,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Display
                    
                     // Clearing must come before adding, or lines would pile up across updates.
                     _monitor.ClearReceipt();
-                    _monitor.SetReceiptPosition(p);
+                    _monitor.SetReceiptPosition(receiptPosition);
                     _monitor.SetReceiptContent(lines);
                     
                     if (scrollToEnd)

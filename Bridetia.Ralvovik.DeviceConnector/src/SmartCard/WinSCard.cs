@@ -86,10 +86,9 @@ namespace Bridetia.Ralvovik.DeviceConnector.SmartCard
             string result = "";
 
             // Each byte becomes two hex digits. For example, 0x0A gives "0A".
-            for (short x = 0; x < bytes.Length; x++)
+            for (int i = 0; i < bytes.Length; i++)
             {
-                short i = bytes[x];
-                result += Convert.ToString(i, 16).PadLeft(2, '0');
+                result += Convert.ToString(bytes[i], 16).PadLeft(2, '0');
             }
 
             return result.ToUpper();

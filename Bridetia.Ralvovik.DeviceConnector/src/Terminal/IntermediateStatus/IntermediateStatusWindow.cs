@@ -38,7 +38,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.IntermediateStatus
         /// </summary> 
         public void Initialize()
         {
-            var screen = (System.Windows.Forms.Screen)null;
+            System.Windows.Forms.Screen screen = null;
 
             // A ScreenNo beyond the attached screens gives no screen.
             if (settings.ScreenNo < 0)

@@ -218,7 +218,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                     {
                         // Answers the frame that was just received with a negative acknowledge
                         // instead of a positive one, so the terminal ends the transaction.
-                        connection.Send(new NegativeAcknowledgeAPDU((byte)0x66));
+                        connection.Send(new NegativeAcknowledgeAPDU(0x66));
                         result = false;
                         break;
                     }
@@ -614,8 +614,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
                     var apdu = new APDU();
                     var data = new List<byte>();
                     // These three leading bytes precede the TLV container in the data block.
-                    var l = new byte[] { 0x00, 0x00, 0x00 };
-                    data.AddRange(l);
+                    data.AddRange(new byte[] { 0x00, 0x00, 0x00 });
                     // Nur wenn receiptType > 0 ist muss der TLV angehängt werden
                     TLVContainer cont = new TLVContainer();
                     // This is always true for the three accepted types, so tag 1F01 is always
@@ -675,8 +674,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
             if (string.IsNullOrEmpty(base64))
             {
                 // With no image, one command is sent that only asks for the signature.
-                res = Command(new DisplayImageAPDU(withSignature));
-                return res;
+                return Command(new DisplayImageAPDU(withSignature));
             }
 
             base64 = Utilities.ConvertDataUrlToBase64(base64);
@@ -703,7 +701,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
             }
 
             // Kann die Übertragungslänge des Bildes in einem einzigen Befehl stattfinden oder muss es in einzelne Blöcke zergliedert werden?
-            int imgChunkCount = (int)Math.Ceiling((decimal)totalImgLength / (decimal)maxAPDULen);
+            int imgChunkCount = (int)Math.Ceiling((decimal)totalImgLength / maxAPDULen);
             int totalSentImgLen = 0;
             int imgChunkIndex = 0;
             string data = null;

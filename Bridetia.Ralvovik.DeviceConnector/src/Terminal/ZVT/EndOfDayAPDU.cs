@@ -9,7 +9,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
         private List<byte> Password;
         public Dictionary<string, Bitmap> Bitmaps = new()
         {
-            ["TLVContainer"] = new Bitmap(06)      // required to add additional TLV values
+            ["TLVContainer"] = new Bitmap(0x06)      // required to add additional TLV values
         };
 
         public EndOfDayAPDU(Settings settings)

@@ -16,8 +16,8 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
         /// </summary>
         public Dictionary<string, Bitmap> Bitmaps = new()
         {
-            ["AdditionalData"] = new Bitmap(60),    // required to set the POS input mode
-            ["TLVContainer"] = new Bitmap(06),      // required to add additional TLV values
+            ["AdditionalData"] = new Bitmap(0x3C),    // required to set the POS input mode
+            ["TLVContainer"] = new Bitmap(0x06),      // required to add additional TLV values
         };
         /// <summary>
         /// The amount is six BCD bytes, meaning twelve decimal digits.

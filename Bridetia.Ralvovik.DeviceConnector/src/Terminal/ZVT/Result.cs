@@ -55,11 +55,7 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
 
         public void SetData(bool commandSuccessfull, List<ResponseAPDU> statusInformations, List<ReceiptLine> receiptLines, List<ResponseAPDU> otherResponses)
         {
-            var infoArray = statusInformations.ToArray();
-            var linesArray = receiptLines.ToArray();
-            var otherResponsesArray = otherResponses.ToArray();
-
-            SetData(commandSuccessfull, infoArray, linesArray, otherResponsesArray);
+            SetData(commandSuccessfull, statusInformations.ToArray(), receiptLines.ToArray(), otherResponses.ToArray());
         }
 
         /// <summary>

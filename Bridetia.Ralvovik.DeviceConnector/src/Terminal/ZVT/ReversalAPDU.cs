@@ -13,13 +13,13 @@ namespace Bridetia.Ralvovik.DeviceConnector.Terminal.ZVT
         private List<byte> Password;
         public Dictionary<string, Bitmap> Bitmaps = new()
         {
-            ["AdditionalData"] = new Bitmap(60),    // required to set the POS input mode
-            ["TLVContainer"] = new Bitmap(06),      // required to add additional TLV values
+            ["AdditionalData"] = new Bitmap(0x3C),    // required to set the POS input mode
+            ["TLVContainer"] = new Bitmap(0x06),      // required to add additional TLV values
         };
         /// <summary>
         /// The receipt number is two BCD bytes, so it holds up to four decimal digits.
         /// </summary>
-        private Bitmap ReceiptNo = new Bitmap(135, 2);
+        private Bitmap ReceiptNo = new Bitmap(0x87, 2);
 
         /// <summary>
         /// Creates APDU for a reversal operation
